@@ -68,12 +68,12 @@ public class DifficultyHoverButton : MonoBehaviour, IPointerEnterHandler, IPoint
     {
         if (library == null) return -1;
         var main = (mode == DifficultyHoverManager.GameMode.CoreDrop || mode == DifficultyHoverManager.GameMode.CoreGlobal)
-            ? CubeMainMode.Drop
-            : CubeMainMode.Global;
+            ? CubeMainMode.Core
+            : CubeMainMode.Coreless;
 
         var gmode = (mode == DifficultyHoverManager.GameMode.CoreDrop || mode == DifficultyHoverManager.GameMode.CorelessDrop)
-            ? CubeGameManager.GravityMode.Core
-            : CubeGameManager.GravityMode.Coreless;
+            ? CubeGameManager.GravityMode.DropOnly
+            : CubeGameManager.GravityMode.GlobalSettle;
 
         var variant = (card == DifficultyHoverManager.CardType.Casual) ? CubeVariantMode.Casual
                      : (card == DifficultyHoverManager.CardType.Moves) ? CubeVariantMode.Moves

@@ -52,13 +52,15 @@ public readonly struct CubeFaceMapping
         return new Vector3Int(x, y, z);
     }
     // Iterates cells along the projected ray from visible surface to inside of the cube
-    public IEnumerable<Vector3Int> RaySurfaceToInside(int u, int v, int n)
+    public List<Vector3Int> RaySurfaceToInside(int u, int v, int n)
     {
+        var ray = new List<Vector3Int>(n);
         for (int i = 0; i < n; i++)
         {
             int depth = DepthStart + i * DepthStep;
-            yield return PosFromUVDepth(u, v, depth);
+            ray.Add(PosFromUVDepth(u, v, depth));
         }
+        return ray;
     }
     public Vector2Int ToUV(Vector3Int cell) => new Vector2Int(
         UAxis == Axis.X ? cell.x : UAxis == Axis.Y ? cell.y : cell.z,

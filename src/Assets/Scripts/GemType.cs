@@ -1,0 +1,9 @@
+public enum GemType
+{
+    Red,
+    Blue,
+    Green,
+    Yellow,
+    Purple,
+    Orange
+}

@@ -1,0 +1,4 @@
+using Xunit;
+
+// The engine stand-in has static state (objects, time, input, scenes): one test at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]

@@ -132,6 +132,7 @@ public static class GemCoreScenes
         scene.rotator.cubeRoot = cube.transform;
         scene.rotator.cam = scene.camera;
         scene.rotator.game = game;
+        scene.rotator.enableTouchControls = true;
 
         scene.input = Child(root, "BoardInput", typeof(CubeInputController)).GetComponent<CubeInputController>();
         scene.input.cam = scene.camera;
@@ -189,6 +190,7 @@ public static class GemCoreScenes
         hud.shuffleNoticePanel = Panel(canvas, "ShuffleNoticePanel");
         hud.shuffleNoticePanel.AddComponent<CanvasGroup>();
         hud.pauseButton.onClick.AddListener(hud.TogglePause);
+        scene.rotator.zoomSlider = Child(canvas, "ZoomSlider", typeof(Slider)).GetComponent<Slider>();
 
         hud.chiselCursor = new Texture2D(32, 32) { name = "ChiselCursor" };
         return hud;

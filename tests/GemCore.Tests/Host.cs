@@ -108,6 +108,27 @@ static class Host
 
     public static bool HasValidMove(CubeGameManager game) => (bool)Call(game, "HasAnyValidMove");
 
+    // ---------------- a player's hands ----------------
+
+    public static Vector2 ScreenOf(CubeGameManager game, Vector3Int cell) =>
+        Scene.camera.WorldToScreenPoint(game.GetWorldPositionOfCell(cell));
+
+    /// <summary>Presses the mouse button at from, moves it to to, releases it there, a frame each.</summary>
+    public static void Drag(Vector2 from, Vector2 to, int button = 0)
+    {
+        Input.mousePosition = from;
+        Input.SetMouseButton(button, true);
+        Frame();
+        Input.mousePosition = to;
+        Frame();
+        Input.SetMouseButton(button, false);
+        Frame();
+    }
+
+    public static void ClickAt(Vector2 at) => Drag(at, at);
+
+    public static GemView Selected(CubeGameManager game) => Get<GemView>(game, "_selected");
+
     /// <summary>Selects the gem at from and moves it along the active face's u/v axes, then waits.</summary>
     public static void Move(CubeGameManager game, Vector3Int from, int du, int dv)
     {

@@ -25,6 +25,7 @@ public class CubeInputController : MonoBehaviour
     private GemView _pressedGem = null;
     private Vector2 _pressPos;
     private int _activeFingerId = -1; // -1 = mouse
+    private GemView _tapSelected = null; // selected by the last tap, for a tap-tap swap
 
     void Awake()
     {
@@ -58,7 +59,7 @@ public class CubeInputController : MonoBehaviour
             _pressPos = Input.mousePosition;
             _pressedGem = RaycastGem(_pressPos);
 
-            if (_pressedGem != null)
+            if (_pressedGem != null && _pressedGem != _tapSelected)
             {
                 // Tap-select: click a gem to select it.
                 // Then click another gem to swap (handled in HandleRelease via tap-swap).
@@ -92,7 +93,7 @@ public class CubeInputController : MonoBehaviour
                     _pressPos = t.position;
                     _pressedGem = RaycastGem(_pressPos);
 
-                    if (_pressedGem != null)
+                    if (_pressedGem != null && _pressedGem != _tapSelected)
                     {
                         game.SelectGem(_pressedGem);
                     }
@@ -152,6 +153,7 @@ public class CubeInputController : MonoBehaviour
                 dv = dotV >= 0 ? 1 : -1;
 
             game.TryMoveSelected(du, dv);
+            _tapSelected = null;
         }
         else
         {
@@ -159,19 +161,20 @@ public class CubeInputController : MonoBehaviour
             GemView gem = RaycastGem(releasePos);
             if (gem != null)
             {
-                if (_pressedGem != null && gem != _pressedGem)
+                if (_tapSelected != null && gem != _tapSelected)
                 {
-                    if (!TryTapSwap(_pressedGem, gem))
+                    if (TryTapSwap(_tapSelected, gem))
                     {
-                        // Not neighbors → just re-select
-                        game.SelectGem(gem);
+                        gem = null;
                     }
                 }
-                else
+                else if (gem == _tapSelected)
                 {
                     game.SelectGem(gem);
+                    gem = null;
                 }
             }
+            _tapSelected = gem;
         }
 
         _pressedGem = null;

@@ -33,6 +33,9 @@ public static class GemCoreScenes
         public GameModeButton presetButton;
         public Dictionary<string, Button> modeButtons = new Dictionary<string, Button>();
         public Button quitButton;
+        public PlayerStatsDisplay statsDisplay;
+        public Button statsButton;
+        public Button resetStatsButton;
     }
 
     public class GameScene
@@ -47,6 +50,7 @@ public static class GemCoreScenes
         public GameHUDController hud;
         public AIPlayerController bot;
         public EventSystem eventSystem;
+        public ChallengeRowUI challengeRows;
     }
 
     // ---------------- MainMenu ----------------
@@ -82,6 +86,15 @@ public static class GemCoreScenes
         scene.presetButton.library = scene.library;
         scene.presetButton.selector = scene.selector;
         presetGo.GetComponent<Button>().onClick.AddListener(scene.presetButton.StartPreset);
+
+        var stats = Child(canvas, "StatsScreen", typeof(PlayerStatsDisplay));
+        scene.statsDisplay = stats.GetComponent<PlayerStatsDisplay>();
+        FillSlots(scene.statsDisplay, stats);
+        scene.statsDisplay.resetConfirmPanel = Child(stats, "ResetConfirmPanel", typeof(Image));
+        scene.statsButton = Child(canvas, "StatsButton", typeof(Image), typeof(Button)).GetComponent<Button>();
+        scene.statsButton.onClick.AddListener(scene.statsDisplay.LoadAndDisplay);
+        scene.resetStatsButton = Child(stats, "ResetStatsButton", typeof(Image), typeof(Button)).GetComponent<Button>();
+        scene.resetStatsButton.onClick.AddListener(scene.statsDisplay.ShowResetConfirm);
 
         root.SetActive(true);
         return scene;
@@ -154,6 +167,16 @@ public static class GemCoreScenes
 
         scene.hud = BuildHud(root, scene, marker);
 
+        var rows = Child(root, "ChallengeRows", typeof(RectTransform));
+        scene.challengeRows = rows.AddComponent<ChallengeRowUI>();
+        Wire(scene.challengeRows, "rows", Enumerable.Range(1, 3).Select(i => new ChallengeRowUI.Row
+        {
+            toggle = Child(rows, "Toggle" + i, typeof(Toggle)).GetComponent<Toggle>(),
+            label = Child(rows, "Label" + i, typeof(TextMeshProUGUI)).GetComponent<TMP_Text>(),
+            incompleteMaterial = new Material(Shader.Find("TextMeshPro/Distance Field")) { name = "Incomplete" },
+            completeMaterial = new Material(Shader.Find("TextMeshPro/Distance Field")) { name = "Complete" }
+        }).ToArray());
+
         if (WithBot)
         {
             scene.bot = Child(root, "Bot", typeof(AIPlayerController)).GetComponent<AIPlayerController>();
@@ -173,16 +196,7 @@ public static class GemCoreScenes
         hud.rotator = scene.rotator;
         hud.hintTargetMarkerPrefab = marker;
 
-        // Every TMP_Text, Button and Toggle slot gets an object of its own, named after the slot.
-        foreach (var f in typeof(GameHUDController).GetFields(BindingFlags.Public | BindingFlags.Instance))
-        {
-            if (f.FieldType == typeof(TMP_Text))
-                f.SetValue(hud, Child(canvas, f.Name, typeof(TextMeshProUGUI)).GetComponent<TMP_Text>());
-            else if (f.FieldType == typeof(Button))
-                f.SetValue(hud, Child(canvas, f.Name, typeof(Image), typeof(Button)).GetComponent<Button>());
-            else if (f.FieldType == typeof(Toggle))
-                f.SetValue(hud, Child(canvas, f.Name, typeof(Toggle)).GetComponent<Toggle>());
-        }
+        FillSlots(hud, canvas);
 
         hud.pausePanel = Panel(canvas, "PausePanel");
         hud.winPanel = Panel(canvas, "WinPanel");
@@ -197,6 +211,20 @@ public static class GemCoreScenes
     }
 
     // ---------------- helpers ----------------
+
+    /// <summary>Every public TMP_Text, Button and Toggle slot gets an object of its own, named after the slot.</summary>
+    static void FillSlots(MonoBehaviour target, GameObject parent)
+    {
+        foreach (var f in target.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance))
+        {
+            if (f.FieldType == typeof(TMP_Text))
+                f.SetValue(target, Child(parent, f.Name, typeof(TextMeshProUGUI)).GetComponent<TMP_Text>());
+            else if (f.FieldType == typeof(Button))
+                f.SetValue(target, Child(parent, f.Name, typeof(Image), typeof(Button)).GetComponent<Button>());
+            else if (f.FieldType == typeof(Toggle))
+                f.SetValue(target, Child(parent, f.Name, typeof(Toggle)).GetComponent<Toggle>());
+        }
+    }
 
     static GameObject Root(string name)
     {

@@ -87,6 +87,10 @@ static class Host
     /// <summary>No three in a row along any axis: neighbours differ by 1, 2 and 4 types along X, Y, Z.</summary>
     public static GemType? Pattern(int x, int y, int z) => (GemType)((x + 2 * y + 4 * z) % 6);
 
+    /// <summary>The pattern with reds at (1,0,0) and (3,0,0): moving (3,0,0) left lines up three.</summary>
+    public static GemType? RedsApart(int x, int y, int z) =>
+        (x, y, z) == (1, 0, 0) || (x, y, z) == (3, 0, 0) ? GemType.Red : Pattern(x, y, z);
+
     /// <summary>Lays the board out cell by cell (blocked cells stay blocked) and rebuilds its gems.</summary>
     public static void Lay(CubeGameManager game, Func<int, int, int, GemType?> cell)
     {

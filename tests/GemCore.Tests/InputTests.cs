@@ -260,7 +260,7 @@ public class InputTests
         Assert.True(Host.Scene.hud.hintButton.interactable);
 
         // A swap hint: both gems pulse.
-        Host.Lay(game, (x, y, z) => (x, y, z) == (1, 0, 0) || (x, y, z) == (3, 0, 0) ? GemType.Red : Host.Pattern(x, y, z));
+        Host.Lay(game, Host.RedsApart);
         Assert.True(game.TryFindHint(out _, out var from, out var to));
         game.TryGetView(from, out var fromGem);
         Vector3 scale = fromGem.transform.localScale;

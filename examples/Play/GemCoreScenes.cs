@@ -4,6 +4,7 @@ using System.Linq;
 using System.Reflection;
 using TMPro;
 using UnityEngine;
+using UnityEngine.Audio;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
@@ -36,6 +37,16 @@ public static class GemCoreScenes
         public PlayerStatsDisplay statsDisplay;
         public Button statsButton;
         public Button resetStatsButton;
+        public DifficultyHoverManager hoverManager;
+        public TooltipController tooltip;
+        public UIAnimToggler settingsToggler;
+        public Button settingsButton;
+        public AudioSettingsPanelController audioSettings;
+        public AudioMixer mixer;
+        public AudioSource uiSource;
+        public MusicPlaylistController playlist;
+        public TMPMarquee marquee;
+        public TMPVertexColorPhase titlePhase;
     }
 
     public class GameScene
@@ -69,15 +80,21 @@ public static class GemCoreScenes
         scene.library.presets.Add(Preset("Sprint", CubeMainMode.Coreless, CubeGameManager.GravityMode.DropOnly, CubeVariantMode.Moves, CubeDifficulty.Easy, moveLimit: 40));
         scene.library.presets.Add(Preset("Blitz", CubeMainMode.Core, CubeGameManager.GravityMode.GlobalSettle, CubeVariantMode.Timed, CubeDifficulty.Easy, timeLimit: 120f));
         scene.library.presets.Add(Preset("Settle", CubeMainMode.Coreless, CubeGameManager.GravityMode.GlobalSettle, CubeVariantMode.Casual, CubeDifficulty.Normal));
+        scene.library.presets.Add(Preset("Core Moves", CubeMainMode.Core, CubeGameManager.GravityMode.DropOnly, CubeVariantMode.Moves, CubeDifficulty.Normal));
+        scene.library.presets.Add(Preset("Core Timed", CubeMainMode.Core, CubeGameManager.GravityMode.DropOnly, CubeVariantMode.Timed, CubeDifficulty.Normal));
 
-        var canvas = Child(root, "Canvas");
+        var canvas = Child(root, "Canvas", typeof(RectTransform));
+        BuildMenuUi(canvas, scene);
+        var stylers = new List<ButtonHoverStyler>();
         foreach (var m in typeof(MainMenuModeSelector).GetMethods().Where(m => m.Name.StartsWith("Start_")))
         {
             var method = m;
             var button = Child(canvas, m.Name, typeof(Image), typeof(Button)).GetComponent<Button>();
             button.onClick.AddListener(() => method.Invoke(scene.selector, null));
             scene.modeButtons[m.Name] = button;
+            stylers.Add(ModeCard(button.gameObject, m.Name.Split('_'), scene));
         }
+        foreach (var styler in stylers) styler.deselectOthers = stylers.ToArray();
         scene.quitButton = Child(canvas, "Quit", typeof(Image), typeof(Button)).GetComponent<Button>();
         scene.quitButton.onClick.AddListener(scene.selector.QuitGame);
 
@@ -95,9 +112,110 @@ public static class GemCoreScenes
         scene.statsButton.onClick.AddListener(scene.statsDisplay.LoadAndDisplay);
         scene.resetStatsButton = Child(stats, "ResetStatsButton", typeof(Image), typeof(Button)).GetComponent<Button>();
         scene.resetStatsButton.onClick.AddListener(scene.statsDisplay.ShowResetConfirm);
+        foreach (var button in scene.modeButtons.Values)
+            button.GetComponent<TooltipOnHover>().suppressIfActive = new[] { scene.statsDisplay.resetConfirmPanel };
 
         root.SetActive(true);
         return scene;
+    }
+
+    /// <summary>The menu's hover cards, tooltip, settings panel with audio settings, music playlist and title.</summary>
+    static void BuildMenuUi(GameObject canvas, MainMenuScene scene)
+    {
+        scene.uiSource = Child(canvas, "UiAudio", typeof(AudioSource)).GetComponent<AudioSource>();
+
+        var cards = Child(canvas, "Cards", typeof(RectTransform), typeof(DifficultyHoverManager));
+        scene.hoverManager = cards.GetComponent<DifficultyHoverManager>();
+        foreach (var f in typeof(DifficultyHoverManager).GetFields().Where(f => f.FieldType == typeof(DifficultyHoverManager.TargetTMP)))
+            f.SetValue(scene.hoverManager, new DifficultyHoverManager.TargetTMP
+            {
+                text = Child(cards, f.Name, typeof(TextMeshProUGUI)).GetComponent<TMP_Text>(),
+                defaultText = "Choose a size"
+            });
+
+        var tooltip = Child(canvas, "Tooltip", typeof(TooltipController));
+        scene.tooltip = tooltip.GetComponent<TooltipController>();
+        var tooltipRoot = Child(tooltip, "TooltipRoot", typeof(RectTransform));
+        Wire(scene.tooltip, "tooltipRoot", tooltipRoot.GetComponent<RectTransform>());
+        Wire(scene.tooltip, "tooltipBackground", Child(tooltipRoot, "Background", typeof(Image)).GetComponent<Image>());
+        Wire(scene.tooltip, "tooltipFrame", Child(tooltipRoot, "Frame", typeof(Image)).GetComponent<Image>());
+        Wire(scene.tooltip, "tooltipText", Child(tooltipRoot, "Text", typeof(TextMeshProUGUI)).GetComponent<TMP_Text>());
+
+        var settings = Child(canvas, "SettingsPanel", typeof(Animator), typeof(UIAnimToggler));
+        scene.settingsToggler = settings.GetComponent<UIAnimToggler>();
+        scene.settingsToggler.animator = settings.GetComponent<Animator>();
+        scene.settingsButton = Child(canvas, "SettingsButton", typeof(Image), typeof(Button)).GetComponent<Button>();
+        scene.settingsButton.onClick.AddListener(() => scene.settingsToggler.ToggleBool("Open"));
+
+        scene.mixer = new AudioMixer { name = "MainMixer" };
+        foreach (var param in new[] { "Master", "Music", "Sfx" }) scene.mixer.ExposeParameter(param, 0f);
+        var audioPanel = Child(settings, "AudioSettings", typeof(AudioSettingsPanelController));
+        scene.audioSettings = audioPanel.GetComponent<AudioSettingsPanelController>();
+        scene.audioSettings.mixer = scene.mixer;
+        FillSlots(scene.audioSettings, audioPanel);
+        foreach (var slider in new[] { scene.audioSettings.masterSlider, scene.audioSettings.musicSlider, scene.audioSettings.sfxSlider })
+            slider.value = 1f;
+
+        var music = Child(canvas, "Music", typeof(MusicPlaylistController));
+        var playlist = scene.playlist = music.GetComponent<MusicPlaylistController>();
+        playlist.musicSource = Child(music, "MusicSource", typeof(AudioSource)).GetComponent<AudioSource>();
+        playlist.previewSource = Child(music, "PreviewSource", typeof(AudioSource)).GetComponent<AudioSource>();
+        var mask = Child(music, "TitleMask", typeof(RectTransform));
+        mask.GetComponent<RectTransform>().sizeDelta = new Vector2(300f, 40f);
+        var title = Child(mask, "trackTitleText", typeof(TextMeshProUGUI));
+        title.GetComponent<TMP_Text>().fontSize = 24f;
+        scene.marquee = title.AddComponent<TMPMarquee>();
+        FillSlots(playlist, music);
+        playlist.trackTitleText = title.GetComponent<TMP_Text>();
+        var names = new[] { ("Core Drift", "Ana Lys", 3f), ("Facets", "The Cubes", 2f), ("Gravity Well", "Ana Lys", 4f), ("Long Shimmering Nights Over the Crystal Lattice", "Prism", 5f) };
+        var labels = new List<TMP_Text>();
+        foreach (var (name, artist, seconds) in names)
+        {
+            var row = Child(music, name, typeof(Toggle));
+            labels.Add(Child(row, "Label", typeof(TextMeshProUGUI)).GetComponent<TMP_Text>());
+            playlist.tracks.Add(new MusicPlaylistController.Track
+            {
+                displayName = name, artist = artist, clip = Clip(name, seconds), toggle = row.GetComponent<Toggle>()
+            });
+        }
+        playlist.trackLabels = labels.ToArray();
+
+        var heading = Child(canvas, "Title", typeof(TextMeshProUGUI));
+        var headingText = heading.GetComponent<TMP_Text>();
+        headingText.text = "GemCore";
+        headingText.fontSharedMaterial = new Material(Shader.Find("TextMeshPro/Distance Field")) { name = "Title SDF" };
+        headingText.fontSharedMaterial.SetColor(Shader.PropertyToID("_UnderlayColor"), new Color(0f, 0f, 0f, 0.5f));
+        headingText.fontSharedMaterial.SetColor(Shader.PropertyToID("_GlowColor"), new Color(1f, 1f, 1f, 0.8f));
+        scene.titlePhase = heading.AddComponent<TMPVertexColorPhase>();
+    }
+
+    /// <summary>A mode button as a card: hover text, tooltip with its hover image, and hover styling.</summary>
+    static ButtonHoverStyler ModeCard(GameObject button, string[] parts, MainMenuScene scene)
+    {
+        var hover = button.AddComponent<DifficultyHoverButton>();
+        hover.library = scene.library;
+        hover.mode = Enum.Parse<DifficultyHoverManager.GameMode>(parts[1] + parts[2]);
+        hover.card = Enum.Parse<DifficultyHoverManager.CardType>(parts[3]);
+        hover.difficulty = DifficultyHoverManager.Difficulty.D7;
+
+        var tip = button.AddComponent<TooltipOnHover>();
+        tip.title = $"{parts[1]} · {parts[2]} · {parts[3]}";
+        tip.description = parts[2] == "Drop" ? "Moved gems drop away from you. Clear runs of <3+>." : "The whole cube settles after each clear. Clear runs of <3+>.";
+        tip.hoverImage = Child(button, "HoverImage", typeof(Image)).GetComponent<Image>();
+
+        var styler = button.AddComponent<ButtonHoverStyler>();
+        styler.targetImage = button.GetComponent<Image>();
+        styler.hoverColor = new Color(0.8f, 0.9f, 1f);
+        styler.selectedColor = new Color(1f, 0.85f, 0.3f);
+        styler.normalMaterial = new Material(Shader.Find("UI/Default")) { name = "Normal" };
+        styler.hoverMaterial = new Material(Shader.Find("UI/Default")) { name = "Hover" };
+        styler.selectedMaterial = new Material(Shader.Find("UI/Default")) { name = "Selected" };
+        styler.extraImages = new[] { Child(button, "Frame", typeof(Image)).GetComponent<Image>() };
+        styler.audioSource = scene.uiSource;
+        styler.hoverEnterClip = Clip("hover_enter", 0.1f);
+        styler.hoverExitClip = Clip("hover_exit", 0.1f);
+        styler.isSelectable = true;
+        return styler;
     }
 
     static GameModeLibrary.GameModePreset Preset(string name, CubeMainMode main, CubeGameManager.GravityMode gravity,
@@ -212,7 +330,7 @@ public static class GemCoreScenes
 
     // ---------------- helpers ----------------
 
-    /// <summary>Every public TMP_Text, Button and Toggle slot gets an object of its own, named after the slot.</summary>
+    /// <summary>Every public TMP_Text, Button, Toggle and Slider slot gets an object of its own, named after the slot.</summary>
     static void FillSlots(MonoBehaviour target, GameObject parent)
     {
         foreach (var f in target.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance))
@@ -223,6 +341,8 @@ public static class GemCoreScenes
                 f.SetValue(target, Child(parent, f.Name, typeof(Image), typeof(Button)).GetComponent<Button>());
             else if (f.FieldType == typeof(Toggle))
                 f.SetValue(target, Child(parent, f.Name, typeof(Toggle)).GetComponent<Toggle>());
+            else if (f.FieldType == typeof(Slider))
+                f.SetValue(target, Child(parent, f.Name, typeof(Slider)).GetComponent<Slider>());
         }
     }
 

@@ -60,6 +60,29 @@ namespace UnityEngine.EventSystems
         void OnPointerClick(PointerEventData eventData);
     }
 
+    /// <summary>Sends a pointer event to every enabled handler on a target, as the event system does.</summary>
+    public static class ExecuteEvents
+    {
+        public delegate void EventFunction<T1>(T1 handler, BaseEventData eventData);
+
+        public static EventFunction<IPointerEnterHandler> pointerEnterHandler { get; } = (h, d) => h.OnPointerEnter((PointerEventData)d);
+        public static EventFunction<IPointerExitHandler> pointerExitHandler { get; } = (h, d) => h.OnPointerExit((PointerEventData)d);
+        public static EventFunction<IPointerClickHandler> pointerClickHandler { get; } = (h, d) => h.OnPointerClick((PointerEventData)d);
+
+        public static bool Execute<T>(GameObject target, BaseEventData eventData, EventFunction<T> functor) where T : IEventSystemHandler
+        {
+            if (target == null || !target.activeInHierarchy) return false;
+            bool sent = false;
+            foreach (var c in target._components.ToArray())
+            {
+                if (!(c is T handler) || c._destroyed || c is Behaviour b && !b.enabled) continue;
+                functor(handler, eventData);
+                sent = true;
+            }
+            return sent;
+        }
+    }
+
     public class UIBehaviour : MonoBehaviour
     {
         public bool IsActive() => enabled && gameObject.activeInHierarchy;

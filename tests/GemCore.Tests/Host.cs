@@ -41,6 +41,12 @@ static class Host
 
     public static void Click(IPointerClickHandler handler) => handler.OnPointerClick(new PointerEventData(EventSystem.current));
 
+    public static void Enter(Component target) =>
+        ExecuteEvents.Execute(target.gameObject, new PointerEventData(EventSystem.current), ExecuteEvents.pointerEnterHandler);
+
+    public static void Exit(Component target) =>
+        ExecuteEvents.Execute(target.gameObject, new PointerEventData(EventSystem.current), ExecuteEvents.pointerExitHandler);
+
     public static void Frame() => EngineHost.Step(Dt);
 
     public static void Frames(float seconds)

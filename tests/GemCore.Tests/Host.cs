@@ -10,6 +10,8 @@ static class Host
 {
     public const float Dt = 1f / 30f;
 
+    static string _dataDir;
+
     public static GemCoreScenes.MainMenuScene Menu => GemCoreScenes.Menu;
     public static GemCoreScenes.GameScene Scene => GemCoreScenes.Game;
 
@@ -18,7 +20,10 @@ static class Host
     {
         EngineHost.Reset();
         if (!keepData)
-            Application.persistentDataPath = Directory.CreateTempSubdirectory("gemcore").FullName;
+        {
+            if (_dataDir != null) Directory.Delete(_dataDir, true);
+            Application.persistentDataPath = _dataDir = Directory.CreateTempSubdirectory("gemcore").FullName;
+        }
         // A restart: the static bests cache starts empty, as in a new process.
         typeof(PlayerBestsManager).GetField("_records", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
         CubeGameRuntimeConfig.Clear();

@@ -166,11 +166,8 @@ namespace UnityEngine
         readonly Dictionary<int, float> _floats = new Dictionary<int, float>();
         readonly HashSet<string> _keywords = new HashSet<string>();
 
-        public Shader shader { get; set; }
-
         public Material(Shader shader)
         {
-            this.shader = shader;
             name = shader?.name ?? "";
         }
 
@@ -178,7 +175,6 @@ namespace UnityEngine
         {
             if (source == null) return;
             name = source.name;
-            shader = source.shader;
             foreach (var kv in source._colors) _colors[kv.Key] = kv.Value;
             foreach (var kv in source._floats) _floats[kv.Key] = kv.Value;
             _keywords.UnionWith(source._keywords);
@@ -187,12 +183,9 @@ namespace UnityEngine
         public bool HasProperty(int nameID) => _colors.ContainsKey(nameID) || _floats.ContainsKey(nameID);
         public Color GetColor(int nameID) => _colors.TryGetValue(nameID, out var c) ? c : default;
         public void SetColor(int nameID, Color value) => _colors[nameID] = value;
-        public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public float GetFloat(int nameID) => _floats.TryGetValue(nameID, out var f) ? f : 0f;
         public void SetFloat(int nameID, float value) => _floats[nameID] = value;
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
     }
 
     public enum TextureFormat
@@ -226,8 +219,6 @@ namespace UnityEngine
         public Color GetPixel(int x, int y) =>
             _pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
 
-        public void SetPixel(int x, int y, Color color) => _pixels[y * width + x] = color;
-
         public void SetPixels(Color[] colors) => _pixels = (Color[])colors.Clone();
 
         public Color GetPixelBilinear(float u, float v)
@@ -247,13 +238,10 @@ namespace UnityEngine
 
     public class AudioClip : Object
     {
-        public int samples { get; private set; }
-        public int channels { get; private set; }
-        public int frequency { get; private set; }
-        public float length => frequency > 0 ? (float)samples / frequency : 0f;
+        public float length { get; private set; }
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
-            new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency };
+            new AudioClip { name = name, length = frequency > 0 ? (float)lengthSamples / frequency : 0f };
     }
 
     /// <summary>Plays nothing aloud: keeps the clip clock and a record of what was played.</summary>
@@ -265,7 +253,6 @@ namespace UnityEngine
         public bool loop;
         public bool playOnAwake = true;
         public float spatialBlend;
-        public float volume = 1f;
 
         /// <summary>Every clip started here, by Play or PlayOneShot, in order.</summary>
         public readonly List<AudioClip> played = new List<AudioClip>();

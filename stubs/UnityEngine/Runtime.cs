@@ -11,14 +11,13 @@ namespace UnityEngine
     public static class Time
     {
         public static float deltaTime { get; internal set; }
-        public static float unscaledDeltaTime { get; internal set; }
         public static float time { get; internal set; }
         public static int frameCount { get; internal set; }
         public static float timeScale { get; set; } = 1f;
 
         internal static void Reset()
         {
-            deltaTime = unscaledDeltaTime = time = 0f;
+            deltaTime = time = 0f;
             frameCount = 0;
             timeScale = 1f;
         }
@@ -26,14 +25,8 @@ namespace UnityEngine
 
     public static class Screen
     {
-        public static int width { get; private set; } = 1920;
-        public static int height { get; private set; } = 1080;
-
-        public static void SetResolution(int width, int height, bool fullscreen)
-        {
-            Screen.width = width;
-            Screen.height = height;
-        }
+        public static int width => 1920;
+        public static int height => 1080;
     }
 
     public enum KeyCode

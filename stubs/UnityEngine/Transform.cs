@@ -16,16 +16,7 @@ namespace UnityEngine
         public Quaternion localRotation { get => _localRotation; set => _localRotation = value; }
         public Vector3 localScale { get => _localScale; set => _localScale = value; }
 
-        public Transform parent
-        {
-            get => _parent;
-            set => SetParent(value, true);
-        }
-
-        public int childCount => _children.Count;
-        public Transform GetChild(int index) => _children[index];
-
-        public void SetParent(Transform p) => SetParent(p, true);
+        public Transform parent => _parent;
 
         public void SetParent(Transform p, bool worldPositionStays)
         {
@@ -83,7 +74,6 @@ namespace UnityEngine
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
 
         public void LookAt(Transform target, Vector3 worldUp) => LookAt(target.position, worldUp);
-        public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
         public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
 
         public void LookAt(Vector3 worldPosition, Vector3 worldUp)

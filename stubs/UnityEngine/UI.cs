@@ -95,9 +95,6 @@ namespace UnityEngine.EventSystems
 
     public class PointerEventData : BaseEventData
     {
-        public int pointerId { get; set; } = -1;
-        public Vector2 position { get; set; }
-
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
     }
 
@@ -237,7 +234,6 @@ namespace TMPro
     public enum FontStyles
     {
         Normal = 0,
-        Italic = 2,
         Strikethrough = 64
     }
 

@@ -44,11 +44,7 @@ namespace UnityEngine
 
         internal static IEnumerable<GameObject> Objects() => _objects.ToArray();
 
-        internal static void Register(GameObject go)
-        {
-            go._scene = _activeScene;
-            _objects.Add(go);
-        }
+        internal static void Register(GameObject go) => _objects.Add(go);
 
         // ---------------- messages ----------------
 
@@ -358,7 +354,6 @@ namespace UnityEngine
                 copy._transform.position = position;
                 copy._transform.rotation = rotation;
             }
-            copy.SetActiveSilently(false);
             copy.SetActive(root.activeSelf);
             return map[original];
         }

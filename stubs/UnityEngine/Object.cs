@@ -74,7 +74,6 @@ namespace UnityEngine
     {
         internal readonly List<Component> _components = new List<Component>();
         internal Transform _transform;
-        internal int _scene;
         bool _activeSelf = true;
 
         public string tag { get; set; } = "Untagged";

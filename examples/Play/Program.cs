@@ -17,7 +17,7 @@ public static class Program
 
     public static int Main(string[] args)
     {
-        string entry = args.Length > 0 ? args[0] : "Start_Core_Drop_Casual";
+        string entry = args.Length > 0 ? args[0] : "Start_Core_Global_Casual";
         int next = 1;
         int presetIndex = -1;
         if (entry == "preset")

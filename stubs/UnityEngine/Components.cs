@@ -50,8 +50,6 @@ namespace UnityEngine
     public struct RaycastHit
     {
         public Collider collider { get; internal set; }
-        public Vector3 point { get; internal set; }
-        public float distance { get; internal set; }
     }
 
     public static class Physics
@@ -67,14 +65,15 @@ namespace UnityEngine
             float best = float.MaxValue;
             foreach (var go in Engine.Objects())
             {
-                if ((layerMask & (1 << go.layer)) == 0 || !go.activeInHierarchy) continue;
+                // every object is on the Default layer (0)
+                if ((layerMask & 1) == 0 || !go.activeInHierarchy) continue;
                 foreach (var c in go._components)
                 {
                     if (!(c is BoxCollider box) || !box.enabled || box._destroyed) continue;
                     if (box.Intersect(ray, out float d) && d <= maxDistance && d < best)
                     {
                         best = d;
-                        hitInfo = new RaycastHit { collider = box, point = ray.GetPoint(d), distance = d };
+                        hitInfo = new RaycastHit { collider = box };
                     }
                 }
             }
@@ -258,7 +257,7 @@ namespace UnityEngine
         public readonly List<AudioClip> played = new List<AudioClip>();
 
         public bool isPlaying { get; private set; }
-        public float time { get; set; }
+        public float time { get; private set; }
 
         public AudioSource() { _all.Add(this); }
 

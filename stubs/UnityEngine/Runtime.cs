@@ -1,5 +1,5 @@
 // Stand-in for Unity's engine, written from this project's calls: Time, Input, Screen, Cursor, Debug, Application,
-// PlayerPrefs and JsonUtility. No editor, no device: the host's part sets the input and the screen size.
+// PlayerPrefs and JsonUtility. No editor, no device: the host's part sets the input; the screen is fixed at 1920x1080.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -31,7 +31,6 @@ namespace UnityEngine
 
     public enum KeyCode
     {
-        None = 0,
         Escape = 27,
         A = 97,
         D = 100,
@@ -43,7 +42,6 @@ namespace UnityEngine
     {
         Began,
         Moved,
-        Stationary,
         Ended,
         Canceled
     }
@@ -133,10 +131,8 @@ namespace UnityEngine
     public enum LogType
     {
         Error,
-        Assert,
         Warning,
         Log,
-        Exception
     }
 
     public static class Debug
@@ -167,7 +163,7 @@ namespace UnityEngine
             get
             {
                 if (_persistentDataPath == null)
-                    _persistentDataPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "GemCore");
+                    _persistentDataPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "GemCore");
                 Directory.CreateDirectory(_persistentDataPath);
                 return _persistentDataPath;
             }

@@ -67,7 +67,6 @@ namespace UnityEngine.EventSystems
 
         public static EventFunction<IPointerEnterHandler> pointerEnterHandler { get; } = (h, d) => h.OnPointerEnter((PointerEventData)d);
         public static EventFunction<IPointerExitHandler> pointerExitHandler { get; } = (h, d) => h.OnPointerExit((PointerEventData)d);
-        public static EventFunction<IPointerClickHandler> pointerClickHandler { get; } = (h, d) => h.OnPointerClick((PointerEventData)d);
 
         public static bool Execute<T>(GameObject target, BaseEventData eventData, EventFunction<T> functor) where T : IEventSystemHandler
         {
@@ -102,7 +101,7 @@ namespace UnityEngine.EventSystems
     {
         readonly HashSet<int> _overUI = new HashSet<int>();
 
-        public static EventSystem current { get; set; }
+        public static EventSystem current { get; private set; }
 
         /// <summary>Host's part: mark a pointer id (-1 the mouse, else a finger) as over UI or not.</summary>
         public void SetPointerOverUI(int pointerId, bool over)
@@ -162,7 +161,7 @@ namespace UnityEngine.UI
         }
     }
 
-    public class Toggle : Selectable, IPointerClickHandler
+    public class Toggle : Selectable
     {
         public class ToggleEvent : UnityEvent<bool>
         {
@@ -184,11 +183,6 @@ namespace UnityEngine.UI
         }
 
         public void SetIsOnWithoutNotify(bool value) => _isOn = value;
-
-        public void OnPointerClick(PointerEventData eventData)
-        {
-            if (IsActive() && interactable) isOn = !isOn;
-        }
     }
 
     public class Slider : Selectable

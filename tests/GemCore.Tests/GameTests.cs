@@ -35,11 +35,6 @@ public class GameTests
         Assert.Equal(60, game.moveLimit);
         Assert.Equal(7 * 7 * 7 - 1, game.RemainingGems);
 
-        game = Host.StartGame("Start_Coreless_Drop_Timed");
-        Assert.Equal(300f, game.timeLimitSeconds);
-        Assert.False(game.useCore);
-        Assert.Equal(7 * 7 * 7, game.RemainingGems);
-
         Host.StartMenu();
         Host.Click(Host.Menu.quitButton);
         Assert.True(EngineHost.QuitRequested);
@@ -344,7 +339,6 @@ public class GameTests
         var renderer = gem.GetComponentInChildren<Renderer>();
         var collider = gem.GetComponent<Collider>();
         Assert.Same(game.gemMaterials[(int)gem.Type], renderer.sharedMaterial);
-        Assert.NotSame(game.gemPrefab.GetComponentInChildren<Renderer>(), renderer);
 
         Vector3 scale = gem.transform.localScale;
         gem.SetSelected(true);

@@ -367,15 +367,14 @@ namespace UnityEngine
     public struct Ray
     {
         public Vector3 origin;
-        Vector3 _direction;
 
         public Ray(Vector3 origin, Vector3 direction)
         {
             this.origin = origin;
-            _direction = direction.normalized;
+            this.direction = direction.normalized;
         }
 
-        public Vector3 direction => _direction;
+        public Vector3 direction { get; }
     }
 
     public struct Bounds

@@ -961,8 +961,8 @@ public class CubeGameManager : MonoBehaviour
 
         UpdateRemainingGems();
 
-        // NEW: move limit lose
-        if (moveLimit > 0 && Moves >= moveLimit && RemainingGems > 0)
+        // NEW: move limit lose (unless the endgame auto-clear below wins)
+        if (moveLimit > 0 && Moves >= moveLimit && RemainingGems > 0 && !(autoClearFinalRemainders && RemainingGems < 3))
         {
             Debug.Log("LOSE: Move limit reached.");
             _hasEnded = true;

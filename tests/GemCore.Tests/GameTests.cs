@@ -183,6 +183,7 @@ public class GameTests
             var game = Host.StartGame();
             NoChallenges(game);
             game.autoClearFinalRemainders = autoClear;
+            if (autoClear) game.moveLimit = 1;                               // and it is the last allowed move
             Host.Lay(game, (x, y, z) =>
                 y == 0 && z == 6 && (x == 0 || x == 1 || x == 3) ? GemType.Red :
                 y == 4 && z == 6 && (x == 0 || x == 4) ? GemType.Blue : (GemType?)null);

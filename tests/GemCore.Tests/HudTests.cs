@@ -273,13 +273,14 @@ public class HudTests
         Host.Frame();
         Host.Frame();
         game = Host.Scene.game;
+        Assert.Equal(2L, SavedStats().lifetime.runsStarted);                // counted as it starts, before it ends
         NoChallenges(game);
         Host.Lay(game, ThreeRedsBack);
         Host.Move(game, new Vector3Int(3, 0, 6), -1, 0);
 
         s = SavedStats();
         l = s.lifetime;
-        Assert.Equal((1L, 1L, 1L, 0L, 1L), (l.wins, l.losses, l.currentWinStreak, l.currentLossStreak, l.bestLossStreak));
+        Assert.Equal((1L, 1L, 1L, 0L, 1L, 2L), (l.wins, l.losses, l.currentWinStreak, l.currentLossStreak, l.bestLossStreak, l.runsStarted));
         Assert.Equal((4L, 6L, 1L), (l.totalMoves, l.totalGemsCleared, l.coresCleared));
         Assert.Equal(2, s.modeEntries.Count);
         var coreless = s.modeEntries.Single(e => e.key == "Coreless_DropOnly_Moves_Normal").stats;

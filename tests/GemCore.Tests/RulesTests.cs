@@ -151,6 +151,7 @@ public class RulesTests
     {
         var small = All(3, true).Select(c => c.Title).ToList();
         Assert.DoesNotContain("Make a 5+ match once", small);
+        Assert.DoesNotContain("Match 4+ three times", small);
         Assert.DoesNotContain("Make 3 match runs of 4+", small);
         Assert.DoesNotContain("Make 2 match runs of 5+", small);
         Assert.DoesNotContain("Clear 30 total gems", small);               // 26 cells

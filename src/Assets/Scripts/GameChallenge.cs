@@ -64,6 +64,7 @@ public class CoreChallengeSystem
             var c = factory();
             switch (c)
             {
+                case MatchFourPlusTimesChallenge: return boardSize < 4;
                 case MatchFivePlusOnceChallenge: return boardSize < 5;
                 case RunCountChallenge rc:
                     if (rc.MinLength >= 5) return boardSize < 5;

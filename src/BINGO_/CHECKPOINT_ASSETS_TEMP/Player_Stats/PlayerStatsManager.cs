@@ -117,6 +117,11 @@ public class PlayerStatsManager : MonoBehaviour
         _lastTime = game.ElapsedTime;
         _lastCharges = game.CoreCharges;
 
+        // A run counts as started when it attaches, so abandoned runs are counted too
+        _data.lifetime.runsStarted++;
+        CurrentMode().runsStarted++;
+        SaveIfNeeded();
+
         _runActive = true;
         _subscribed = true;
     }
@@ -227,7 +232,6 @@ public class PlayerStatsManager : MonoBehaviour
             _runActive = false;
         }
 
-        _data.lifetime.runsStarted++;
         _data.lifetime.wins++;
         _data.lifetime.currentWinStreak++;
         _data.lifetime.currentLossStreak = 0;
@@ -236,7 +240,6 @@ public class PlayerStatsManager : MonoBehaviour
             _data.lifetime.bestWinStreak = _data.lifetime.currentWinStreak;
 
         // per-mode
-        CurrentMode().runsStarted++;
         CurrentMode().wins++;
         CurrentMode().currentWinStreak++;
         CurrentMode().currentLossStreak = 0;
@@ -249,7 +252,6 @@ public class PlayerStatsManager : MonoBehaviour
 
     private void HandleLose()
     {
-        _data.lifetime.runsStarted++;
         _data.lifetime.losses++;
 
         if (_runActive)
@@ -265,7 +267,6 @@ public class PlayerStatsManager : MonoBehaviour
         if (_data.lifetime.currentLossStreak > _data.lifetime.bestLossStreak)
             _data.lifetime.bestLossStreak = _data.lifetime.currentLossStreak;
 
-        CurrentMode().runsStarted++;
         CurrentMode().losses++;
         CurrentMode().currentLossStreak++;
         CurrentMode().currentWinStreak = 0;

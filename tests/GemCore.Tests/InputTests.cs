@@ -102,15 +102,32 @@ public class InputTests
         }
         float framed = Distance;
 
+        // Keys turn the cube; letting go snaps it to the nearest of the 24 orientations and tells the game.
+        game.TryGetView(new Vector3Int(3, 3, 0), out var gem);
+        game.SelectGem(gem);
         Input.SetKey(KeyCode.A, true);
-        Host.Frames(0.5f);
+        Host.Frames(0.7f);
+        Assert.InRange(SignedYaw(cube.rotation), -70f, -60f);
         Input.SetKey(KeyCode.A, false);
-        Host.Frame();
-        Assert.InRange(SignedYaw(cube.rotation), -50f, -40f);
+        Host.Frames(0.3f);
+        Assert.Equal(-90f, SignedYaw(cube.rotation), 1);
+        Assert.Null(Host.Selected(game));
 
-        // Right-drag turns the cube; the release snaps it to the nearest of the 24 orientations.
+        // So does a two-finger drag once the fingers lift.
+        for (int i = 0; i < 10; i++)
+        {
+            Input.SetTouches(
+                new Touch { fingerId = 0, position = new Vector2(800f, 540f), deltaPosition = new Vector2(40f, 0f), phase = TouchPhase.Moved },
+                new Touch { fingerId = 1, position = new Vector2(1120f, 540f), deltaPosition = new Vector2(40f, 0f), phase = TouchPhase.Moved });
+            Host.Frame();
+        }
+        Assert.InRange(SignedYaw(cube.rotation), -45f, -35f);
+        Host.Frames(0.3f);
+        Assert.Equal(0f, SignedYaw(cube.rotation), 1);
+
+        // Right-drag turns the cube; the release snaps it.
         var mid = new Vector2(960f, 540f);
-        Host.Drag(mid, mid + new Vector2(-200f, 10f), 1);
+        Host.Drag(mid, mid + new Vector2(-280f, 10f), 1);
         Host.Frames(0.3f);
         Assert.Equal(-90f, SignedYaw(cube.rotation), 1);
         Assert.Equal(Vector3Int.left, game.GetActiveFaceNormalLocal());
@@ -176,6 +193,13 @@ public class InputTests
             new Touch { fingerId = 1, position = new Vector2(1120f, 540f), deltaPosition = new Vector2(50f, 0f), phase = TouchPhase.Moved });
         Host.Frame();
         Assert.Equal(before - 100f * rotator.zoomSpeed * 0.01f, Distance, 2);
+
+        Input.SetTouches(                                                    // zoomed in, a two-finger drag pans and does not turn
+            new Touch { fingerId = 0, position = new Vector2(800f, 540f), deltaPosition = new Vector2(-100f, 0f), phase = TouchPhase.Moved },
+            new Touch { fingerId = 1, position = new Vector2(1120f, 540f), deltaPosition = new Vector2(-100f, 0f), phase = TouchPhase.Moved });
+        Host.Frame();
+        Assert.Equal(0.5f, Host.Scene.camera.transform.position.x, 2);
+        Assert.Equal(0f, SignedYaw(Host.Scene.game.cubeRoot.rotation), 1);
     }
 
     [Fact]
@@ -254,6 +278,9 @@ public class InputTests
         Assert.Equal(game.GetWorldPositionOfCell(new Vector3Int(2, 0, 6)), marker.transform.position);
         Vector3 toCamera = Host.Scene.camera.transform.position - marker.transform.position;
         Assert.True(Vector3.Dot(marker.transform.forward, toCamera.normalized) > 0.99f);   // it faces the camera
+        Vector3 up = marker.transform.up;
+        Host.Frames(0.25f);
+        Assert.True(Vector3.Dot(up, marker.transform.up) < 0.95f);                       // and spins
         Assert.False(Host.Scene.hud.hintButton.interactable);
         Host.Frames(4f);
         Assert.True(marker == null);

@@ -70,6 +70,7 @@ public class CubeRotator : MonoBehaviour
     Vector3 _resetPanOffset;
     bool _autoRotating;   // true while we're driving rotation (tutorial/step)
     bool _updatingSlider;  // guard against feedback loops
+    bool _awaitingSnap;    // turned by keys or two fingers: snaps once they let go
 
 
     void Awake()
@@ -173,6 +174,12 @@ public class CubeRotator : MonoBehaviour
             var qx = Quaternion.AngleAxis(kx * keyboardRotateSpeed * dt, Vector3.up);
             var qy = Quaternion.AngleAxis(ky * keyboardRotateSpeed * dt, cam.transform.right);
             cubeRoot.rotation = qx * qy * cubeRoot.rotation;
+            _awaitingSnap = true;
+        }
+        else if (_awaitingSnap)
+        {
+            _awaitingSnap = false;
+            StartCoroutine(SnapRoutine());
         }
 
         // --- Right-drag: rotate cube (mouse) ---
@@ -278,22 +285,22 @@ public class CubeRotator : MonoBehaviour
             UpdateZoomSlider();
         }
 
-        // --- Two-finger drag: rotate cube ---
+        // --- Two-finger drag: rotate cube (pans instead when zoomed in far enough) ---
         // Average deltas of both fingers
         var avgDelta = 0.5f * (t0.deltaPosition + t1.deltaPosition);
+        bool canPanByZoom = _currentDistance < (_baseDistance * panEnableBelowDistanceFactor);
 
-        if (!_autoRotating && touchRotateEnabled && avgDelta.sqrMagnitude > 0.0001f)
+        if (!_autoRotating && touchRotateEnabled && !(touchPanEnabled && canPanByZoom) && avgDelta.sqrMagnitude > 0.0001f)
         {
             // Reuse the same basis as mouse drag: yaw around world-up, pitch around camera-right
             var qx = Quaternion.AngleAxis(avgDelta.x * rotateSpeed * 0.5f, Vector3.up);
             var qy = Quaternion.AngleAxis(-avgDelta.y * rotateSpeed * 0.5f, cam.transform.right);
 
             cubeRoot.rotation = qx * qy * cubeRoot.rotation;
+            _awaitingSnap = true;
         }
 
         // --- Two-finger pan only when zoomed in far enough ---
-        bool canPanByZoom = _currentDistance < (_baseDistance * panEnableBelowDistanceFactor);
-
         if (touchPanEnabled && canPanByZoom && avgDelta.sqrMagnitude > 0.0001f)
         {
             var camRight = cam.transform.right;

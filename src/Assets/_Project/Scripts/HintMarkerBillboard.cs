@@ -4,6 +4,8 @@ public class HintMarkerBillboard : MonoBehaviour
 {
     public float spinDegreesPerSecond = 120f;
 
+    float _spinAngle;
+
     void LateUpdate()
     {
         if (Camera.main == null) return;
@@ -12,7 +14,9 @@ public class HintMarkerBillboard : MonoBehaviour
         transform.LookAt(Camera.main.transform, Vector3.up);
 
         // Then spin around its own Z so that part looks 2D but still aligned
-        transform.Rotate(0f, 0f, spinDegreesPerSecond * Time.deltaTime);
+        // (LookAt resets the rotation, so turn by the whole angle spun so far)
+        _spinAngle += spinDegreesPerSecond * Time.deltaTime;
+        transform.Rotate(0f, 0f, _spinAngle);
     }
 
 }

@@ -261,7 +261,7 @@ public class MenuTests
         menu.playlist.autoplayOnStart = false;
         Host.Frame();
         var rt = menu.marquee.GetComponent<RectTransform>();
-        Assert.Equal(300f, rt.anchoredPosition.x);
+        Assert.Equal(0f, rt.anchoredPosition.x);                               // nothing to scroll: parked in view
 
         menu.playlist.PreviewTrack(3);                                         // 564 units wide in a 300 wide mask
         Host.Frames(1f);
@@ -272,7 +272,7 @@ public class MenuTests
 
         menu.playlist.PreviewTrack(1);                                         // "Facets" fits
         Host.Frames(1f);
-        Assert.Equal(300f, rt.anchoredPosition.x);
+        Assert.Equal(0f, rt.anchoredPosition.x);
 
         menu.playlist.PreviewTrack(3);
         Host.Frames(0.5f);
@@ -312,6 +312,12 @@ public class MenuTests
         Assert.Equal(text.color.g * 0.6f, under.g, 1);
         Assert.Equal(text.color.g, glow.g, 1);
         Assert.Equal("Title SDF", text.fontMaterial.name);
+
+        Host.Set(menu.titlePhase, "underlayAlphaMultiplier", 0.5f);             // the multipliers scale the starting alphas once
+        Host.Set(menu.titlePhase, "glowAlphaMultiplier", 0.5f);
+        Host.Frames(2f);
+        Assert.Equal(0.25f, text.fontMaterial.GetColor(underlay).a, 2);
+        Assert.Equal(0.4f, text.fontMaterial.GetColor(Shader.PropertyToID("_GlowColor")).a, 2);
 
         Host.Set(menu.titlePhase, "hueMode", TMPVertexColorPhase.TextHueMode.Contrasting);
         Host.Frames(2f);

@@ -35,6 +35,8 @@ public class TMPVertexColorPhase : MonoBehaviour
 
     private TMP_Text tmp;
     private Material runtimeFontMat;
+    private float underlayBaseAlpha;
+    private float glowBaseAlpha;
 
     private static readonly int UnderlayColor_ID = Shader.PropertyToID("_UnderlayColor");
     private static readonly int GlowColor_ID = Shader.PropertyToID("_GlowColor");
@@ -45,6 +47,10 @@ public class TMPVertexColorPhase : MonoBehaviour
 
         runtimeFontMat = new Material(tmp.fontSharedMaterial);
         tmp.fontMaterial = runtimeFontMat;
+
+        // The alpha multipliers scale these starting alphas (so they don't compound each frame)
+        if (runtimeFontMat.HasProperty(UnderlayColor_ID)) underlayBaseAlpha = runtimeFontMat.GetColor(UnderlayColor_ID).a;
+        if (runtimeFontMat.HasProperty(GlowColor_ID)) glowBaseAlpha = runtimeFontMat.GetColor(GlowColor_ID).a;
     }
 
     private void OnDestroy()
@@ -78,14 +84,14 @@ public class TMPVertexColorPhase : MonoBehaviour
         if (phaseUnderlay && runtimeFontMat.HasProperty(UnderlayColor_ID))
         {
             Color cur = runtimeFontMat.GetColor(UnderlayColor_ID);
-            Color phased = ScaleColor(textTarget, underlayRgbMultiplier, cur.a * underlayAlphaMultiplier);
+            Color phased = ScaleColor(textTarget, underlayRgbMultiplier, underlayBaseAlpha * underlayAlphaMultiplier);
             runtimeFontMat.SetColor(UnderlayColor_ID, Color.Lerp(cur, phased, t));
         }
 
         if (phaseGlow && runtimeFontMat.HasProperty(GlowColor_ID))
         {
             Color cur = runtimeFontMat.GetColor(GlowColor_ID);
-            Color phased = ScaleColor(textTarget, glowRgbMultiplier, cur.a * glowAlphaMultiplier);
+            Color phased = ScaleColor(textTarget, glowRgbMultiplier, glowBaseAlpha * glowAlphaMultiplier);
             runtimeFontMat.SetColor(GlowColor_ID, Color.Lerp(cur, phased, t));
         }
     }

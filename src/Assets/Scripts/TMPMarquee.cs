@@ -93,7 +93,7 @@ public class TMPMarquee : MonoBehaviour
     {
         _offset = 0f;
         Vector2 pos = _rt.anchoredPosition;
-        pos.x = _viewWidth;
+        pos.x = NeedsScroll() ? _viewWidth : 0f; // scrolling text enters from the right; text that fits parks in view
         _rt.anchoredPosition = pos;
     }
 }

@@ -15,6 +15,11 @@ public class InputTests
         return game;
     }
 
+    /// <summary>Two fingers on a horizontal line, each moved sideways this frame by its own delta.</summary>
+    static void TwoFingers(float dx0, float dx1) => Input.SetTouches(
+        new Touch { fingerId = 0, position = new Vector2(800f, 540f), deltaPosition = new Vector2(dx0, 0f), phase = TouchPhase.Moved },
+        new Touch { fingerId = 1, position = new Vector2(1120f, 540f), deltaPosition = new Vector2(dx1, 0f), phase = TouchPhase.Moved });
+
     static float Distance => (Host.Scene.camera.transform.position - Host.Scene.game.cubeRoot.position).magnitude;
 
     [Fact]
@@ -116,9 +121,7 @@ public class InputTests
         // So does a two-finger drag once the fingers lift.
         for (int i = 0; i < 10; i++)
         {
-            Input.SetTouches(
-                new Touch { fingerId = 0, position = new Vector2(800f, 540f), deltaPosition = new Vector2(40f, 0f), phase = TouchPhase.Moved },
-                new Touch { fingerId = 1, position = new Vector2(1120f, 540f), deltaPosition = new Vector2(40f, 0f), phase = TouchPhase.Moved });
+            TwoFingers(40f, 40f);
             Host.Frame();
         }
         Assert.InRange(SignedYaw(cube.rotation), -45f, -35f);
@@ -188,15 +191,11 @@ public class InputTests
         Assert.Equal(0f, Host.Scene.camera.transform.position.x, 3);
 
         float before = Distance;                                             // two fingers moving apart zoom in
-        Input.SetTouches(
-            new Touch { fingerId = 0, position = new Vector2(800f, 540f), deltaPosition = new Vector2(-50f, 0f), phase = TouchPhase.Moved },
-            new Touch { fingerId = 1, position = new Vector2(1120f, 540f), deltaPosition = new Vector2(50f, 0f), phase = TouchPhase.Moved });
+        TwoFingers(-50f, 50f);
         Host.Frame();
         Assert.Equal(before - 100f * rotator.zoomSpeed * 0.01f, Distance, 2);
 
-        Input.SetTouches(                                                    // zoomed in, a two-finger drag pans and does not turn
-            new Touch { fingerId = 0, position = new Vector2(800f, 540f), deltaPosition = new Vector2(-100f, 0f), phase = TouchPhase.Moved },
-            new Touch { fingerId = 1, position = new Vector2(1120f, 540f), deltaPosition = new Vector2(-100f, 0f), phase = TouchPhase.Moved });
+        TwoFingers(-100f, -100f);                                            // zoomed in, a two-finger drag pans and does not turn
         Host.Frame();
         Assert.Equal(0.5f, Host.Scene.camera.transform.position.x, 2);
         Assert.Equal(0f, SignedYaw(Host.Scene.game.cubeRoot.rotation), 1);

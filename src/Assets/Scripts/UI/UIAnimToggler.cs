@@ -1,27 +1,20 @@
 using UnityEngine;
 
-public enum Axis
-{
-    X,
-    Y,
-    Z
-}
-
 public class UIAnimToggler : MonoBehaviour
 {
     public Animator animator;
 
-    public void SetBoolOn(string Open)
+    public void SetBoolOn(string parameterName)
     {
-        animator.SetBool(Open, true);
+        animator.SetBool(parameterName, true);
     }
-    public void SetBoolOff(string Open)
+    public void SetBoolOff(string parameterName)
     {
-        animator.SetBool(Open, false);
+        animator.SetBool(parameterName, false);
     }
     
-    public void ToggleBool(string Open)
+    public void ToggleBool(string parameterName)
     {
-        animator.SetBool(Open, !animator.GetBool(Open));
+        animator.SetBool(parameterName, !animator.GetBool(parameterName));
     }
 }

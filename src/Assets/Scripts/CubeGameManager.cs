@@ -23,7 +23,7 @@ public class CubeGameManager : MonoBehaviour
     public GameObject corePrefab;
 
     // ----------------------------
-    // NEW: Game flow / winning
+    // Game flow / winning
     // ----------------------------
     public CubeVariantMode variant = CubeVariantMode.Casual;
     public CubeDifficulty difficulty = CubeDifficulty.Normal;
@@ -73,14 +73,11 @@ public class CubeGameManager : MonoBehaviour
     public int moveLimit = 0;
 
     // ----------------------------
-    // Existing events
+    // Events
     // ----------------------------
     public event Action<int> OnMovesChanged;
     public event Action<int> OnShufflesChanged;
 
-    // ----------------------------
-    // NEW events
-    // ----------------------------
     public event Action<int> OnScoreChanged;
     public event Action<int> OnCoreChargesChanged;
     public event Action OnChallengesChanged;
@@ -98,7 +95,7 @@ public class CubeGameManager : MonoBehaviour
     public event Action<Dictionary<GemType, int>> OnMatchesByType;
 
     // ----------------------------
-    // NEW SFX broadcasts
+    // SFX broadcasts
     // ----------------------------
     public event Action OnChiselUsed;
     public event Action OnAutoClearRemainders;
@@ -115,7 +112,7 @@ public class CubeGameManager : MonoBehaviour
     public bool loseIfStrandedWithNoCharges;
 
     // ----------------------------
-    // NEW: active challenges getter for UI
+    // Active challenges getter for UI
     // ----------------------------
     public IReadOnlyList<GameChallenge> ActiveChallenges => _activeChallenges;
 
@@ -125,7 +122,7 @@ public class CubeGameManager : MonoBehaviour
 
     public int Moves { get; private set; }
 
-    // NEW public state
+    // Public state
     public int Score { get; private set; }
     public int CoreCharges { get; private set; }
     public int RemainingGems { get; private set; }
@@ -157,7 +154,7 @@ public class CubeGameManager : MonoBehaviour
     private GemView _selected;
     private System.Random _rng;
 
-    // NEW internal systems
+    // Internal systems
     private CoreChallengeSystem _challengeSystem;
     private List<GameChallenge> _activeChallenges = new();
 
@@ -291,12 +288,12 @@ public class CubeGameManager : MonoBehaviour
     }
 
     // =========================================================
-    // NEW: NotifyHintUsed
+    // NotifyHintUsed
     // =========================================================
     public void NotifyHintUsed() => OnHintUsed?.Invoke();
 
     // =========================================================
-    // NEW: TryChiselSpecificCell  (for tap-to-target chisel)
+    // TryChiselSpecificCell  (for tap-to-target chisel)
     // =========================================================
     public bool TryChiselSpecificCell(Vector3Int cell)
     {
@@ -308,7 +305,7 @@ public class CubeGameManager : MonoBehaviour
     }
 
     // =========================================================
-    // NEW: TryFindHint  (returns top-1 move from best scoring path)
+    // TryFindHint  (returns top-1 move from best scoring path)
     // =========================================================
     public bool TryFindHint(
         out Vector3Int faceNormalLocal,
@@ -365,7 +362,7 @@ public class CubeGameManager : MonoBehaviour
     }
 
     // =========================================================
-    // NEW: TryFindBestScoringMove
+    // TryFindBestScoringMove
     // Searches ALL faces, returns the move whose preview
     // yields the highest match score.
     // =========================================================
@@ -953,15 +950,15 @@ public class CubeGameManager : MonoBehaviour
         Moves++;
         OnMovesChanged?.Invoke(Moves);
 
-        // NEW: Only now do challenges see that a real move finished
+        // Only now do challenges see that a real move finished
         NotifyChallengesMoveFinished(clearedAny);
 
-        // NEW: Cleared flag for SFX (true if any gem was cleared this move)
+        // Cleared flag for SFX (true if any gem was cleared this move)
         OnMoveCleared?.Invoke(clearedAny);
 
         UpdateRemainingGems();
 
-        // NEW: move limit lose (unless the endgame auto-clear below wins)
+        // move limit lose (unless the endgame auto-clear below wins)
         if (moveLimit > 0 && Moves >= moveLimit && RemainingGems > 0 && !(autoClearFinalRemainders && RemainingGems < 3))
         {
             Debug.Log("LOSE: Move limit reached.");
@@ -995,7 +992,7 @@ public class CubeGameManager : MonoBehaviour
             }
         }
 
-        // NEW: if endgame stuck and out of charges, LOSE
+        // if endgame stuck and out of charges, LOSE
         if (RemainingGems < 3)
         {
             if (enableDeadlocks && enableChallengesAndCharges && CoreCharges <= 0 && !HasAnyValidMove())
@@ -1050,7 +1047,7 @@ public class CubeGameManager : MonoBehaviour
             clearedAny = true;
             var runs = CubeMatch3D.FindMatchRuns(_cells, size);
             AddMatchesMade(runs != null ? runs.Count : 0);
-            // NEW: score + challenges before removal (need runs + types)
+            // score + challenges before removal (need runs + types)
             ProcessMatchesForScoreAndChallenges(matches, runs);
             if (sfx != null) sfx.PlayClear(matches.Count);
 
@@ -1084,7 +1081,7 @@ public class CubeGameManager : MonoBehaviour
     }
 
     // =========================================================
-    // NEW: ProcessMatchesForScoreAndChallenges
+    // ProcessMatchesForScoreAndChallenges
     // =========================================================
     private void ProcessMatchesForScoreAndChallenges(HashSet<Vector3Int> matches, List<CubeMatch3D.MatchRun> runs)
     {
@@ -1094,7 +1091,7 @@ public class CubeGameManager : MonoBehaviour
 
         if (!enableChallengesAndCharges) return;
 
-        // NEW: charge bonus for big single match-runs
+        // charge bonus for big single match-runs
         if (gainChargesOnBigMatch && runs != null)
         {
             int bonus = 0;
@@ -1167,7 +1164,7 @@ public class CubeGameManager : MonoBehaviour
     }
 
     // =========================================================
-    // NEW: WIN
+    // WIN
     // =========================================================
     private IEnumerator CompleteWinRoutine()
     {
@@ -1200,7 +1197,7 @@ public class CubeGameManager : MonoBehaviour
     }
 
     // =========================================================
-    // NEW: CHISEL (uses specific cells from challenges)
+    // CHISEL (uses specific cells from challenges)
     // =========================================================
     public void TryChiselOneRemainingGem()
     {
@@ -1247,7 +1244,7 @@ public class CubeGameManager : MonoBehaviour
     }
 
     // =========================================================
-    // NEW: SHUFFLE (called by challenges/deadlock)
+    // SHUFFLE (called by challenges/deadlock)
     // =========================================================
     public void TryShuffleUsingCoreCharge()
     {
@@ -1274,7 +1271,7 @@ public class CubeGameManager : MonoBehaviour
     }
 
     // =========================================================
-    // NEW: CORE OPEN
+    // CORE OPEN
     // =========================================================
     private IEnumerator OpenCoreRoutine()
     {
@@ -1286,7 +1283,7 @@ public class CubeGameManager : MonoBehaviour
     }
 
     // =========================================================
-    // Helpers (converted)
+    // Helpers
     // =========================================================
 
     /// <summary>

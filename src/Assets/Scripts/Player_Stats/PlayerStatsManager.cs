@@ -46,7 +46,6 @@ public class PlayerStatsManager : MonoBehaviour
         game.OnTimerChanged -= HandleTimer;
         game.OnGemsCleared -= HandleGemsCleared;
 
-        // new events
         game.OnHintUsed -= HandleHintUsed;
         game.OnAutoClearRemainders -= HandleAutoClear;
         game.OnDeadlockDetected -= HandleDeadlock;
@@ -99,7 +98,6 @@ public class PlayerStatsManager : MonoBehaviour
         game.OnTimerChanged += HandleTimer;
         game.OnGemsCleared += HandleGemsCleared;
 
-        // new events
         game.OnHintUsed += HandleHintUsed;
         game.OnAutoClearRemainders += HandleAutoClear;
         game.OnDeadlockDetected += HandleDeadlock;

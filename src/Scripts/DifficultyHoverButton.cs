@@ -71,7 +71,7 @@ public class DifficultyHoverButton : MonoBehaviour, IPointerEnterHandler, IPoint
             ? CubeMainMode.Core
             : CubeMainMode.Coreless;
 
-        var gmode = (mode == DifficultyHoverManager.GameMode.CoreDrop || mode == DifficultyHoverManager.GameMode.CorelessDrop)
+        var gravity = (mode == DifficultyHoverManager.GameMode.CoreDrop || mode == DifficultyHoverManager.GameMode.CorelessDrop)
             ? CubeGameManager.GravityMode.DropOnly
             : CubeGameManager.GravityMode.GlobalSettle;
 
@@ -92,7 +92,7 @@ public class DifficultyHoverButton : MonoBehaviour, IPointerEnterHandler, IPoint
         }
 
         int idx;
-        if (library.TryFindIndex(main, gmode, variant, diff, out idx))
+        if (library.TryFindIndex(main, gravity, variant, diff, out idx))
             return idx;
 
         return -1;

@@ -140,11 +140,11 @@ public class CubeGameManager : MonoBehaviour
         Vector3Int.left,    // W (-X)
         Vector3Int.up,      // U (+Y)
         Vector3Int.down,    // D (-Y)
-        new Vector3Int(0,0,1),  // z=2
-        new Vector3Int(0,0,-1)  // z=0
+        new Vector3Int(0,0,1),  // (+Z)
+        new Vector3Int(0,0,-1)  // (-Z)
     };
 
-    private Nullable<GemType>[,,] _cells;
+    private GemType?[,,] _cells;
     private GemView[,,] _views;
     private bool[,,] _blocked;
     private Vector3Int _coreCell;
@@ -654,7 +654,7 @@ public class CubeGameManager : MonoBehaviour
     {
         score = int.MinValue;
 
-        Nullable<GemType>[,,] temp = (Nullable<GemType>[,,])_cells.Clone();
+        GemType?[,,] temp = (GemType?[,,])_cells.Clone();
         int[,,] ids = new int[size, size, size];
 
         bool IsEmpty(Vector3Int p)
@@ -776,7 +776,7 @@ public class CubeGameManager : MonoBehaviour
     }
 
     private void SettleTypesAndIdsOnly(
-        Nullable<GemType>[,,] t,
+        GemType?[,,] t,
         int[,,] ids,
         Vector3Int gravityDir)
     {
@@ -835,7 +835,7 @@ public class CubeGameManager : MonoBehaviour
     }
 
     private void PackSegmentTypesAndIdsOnly(
-        Nullable<GemType>[,,] t,
+        GemType?[,,] t,
         int[,,] ids,
         List<Vector3Int> line,
         int start,
@@ -888,9 +888,9 @@ public class CubeGameManager : MonoBehaviour
         Vector3Int faceN = GetActiveFaceNormalLocal();
         Vector3Int gravity = -faceN;
 
-        Nullable<GemType>[,,] snapshot = null;
+        GemType?[,,] snapshot = null;
         if (requireMatchForMove)
-            snapshot = (Nullable<GemType>[,,])_cells.Clone();
+            snapshot = (GemType?[,,])_cells.Clone();
 
         Vector3Int from = _selected.Cell;
 
@@ -1623,7 +1623,7 @@ public class CubeGameManager : MonoBehaviour
 
     private bool WouldMoveCreateMatch(Vector3Int from, Vector3Int to, Vector3Int gravity)
     {
-        Nullable<GemType>[,,] snapshot = (Nullable<GemType>[,,])_cells.Clone();
+        GemType?[,,] snapshot = (GemType?[,,])_cells.Clone();
 
         if (IsTrulyEmpty(to))
         {
@@ -1844,7 +1844,7 @@ public class CubeGameManager : MonoBehaviour
 
     private void InitBoard()
     {
-        _cells = new Nullable<GemType>[size, size, size];
+        _cells = new GemType?[size, size, size];
         _views = new GemView[size, size, size];
         _blocked = new bool[size, size, size];
         Moves = 0;

@@ -93,16 +93,16 @@ public class CoreChallengeSystem
         for (int i = 0; i < count; i++)
         {
             int ri = rng.Next(indices.Count);
-            int pool = indices[ri];
+            int poolIndex = indices[ri];
             indices.RemoveAt(ri);
-            picked.Add(_pool[pool]());
+            picked.Add(_pool[poolIndex]());
         }
 
         return picked;
     }
 }
 
-// "Make a 4+ match three times." Count is incremented per RunInfo of length >= 4
+// "Make a 4+ match three times." Count is incremented per MatchRun of length >= 4
 // per cascade resolver pass.
 class MatchFourPlusTimesChallenge : GameChallenge
 {

@@ -961,44 +961,44 @@ public class GameHUDController : MonoBehaviour
         bool hasMoveLimit = game.variant == CubeVariantMode.Moves && moveLimit > 0;
         bool hasTimeLimit = game.variant == CubeVariantMode.Timed && timeLimit > 0f;
 
-        string movesText = hasMoveLimit
+        string movesLine = hasMoveLimit
             ? string.Format("Moves: {0}/{1}", moves, moveLimit)
             : string.Format("Moves: {0}", moves);
 
-        string timeText = hasTimeLimit
+        string timeLine = hasTimeLimit
             ? "Time: " + FormatTime(time) + " / " + FormatTime(timeLimit)
             : "Time: " + FormatTime(time);
 
-        string scoreText = string.Format("Score: {0}", score);
+        string scoreLine = string.Format("Score: {0}", score);
 
         if (win)
         {
             if (winMovesText != null)
             {
-                winMovesText.text = movesText;
+                winMovesText.text = movesLine;
             }
             if (winTimeText != null)
             {
-                winTimeText.text = timeText;
+                winTimeText.text = timeLine;
             }
             if (winScoreText != null)
             {
-                winScoreText.text = scoreText;
+                winScoreText.text = scoreLine;
             }
         }
         else
         {
             if (loseMovesText != null)
             {
-                loseMovesText.text = movesText;
+                loseMovesText.text = movesLine;
             }
             if (loseTimeText != null)
             {
-                loseTimeText.text = timeText;
+                loseTimeText.text = timeLine;
             }
             if (loseScoreText != null)
             {
-                loseScoreText.text = scoreText;
+                loseScoreText.text = scoreLine;
             }
         }
     }

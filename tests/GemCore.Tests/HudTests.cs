@@ -254,7 +254,11 @@ public class HudTests
         NoChallenges(game);
         Host.Lay(game, Host.RedsApart);
         Host.Move(game, new Vector3Int(4, 4, 0), -1, 0);
-        Host.Move(game, new Vector3Int(3, 0, 0), -1, 0);
+        var streak = Challenge("Make 3 clearing moves in a row");
+        streak.OnMoveFinished(true);
+        streak.OnMoveFinished(true);
+        Host.Set(game, "_activeChallenges", new List<GameChallenge> { streak });
+        Host.Move(game, new Vector3Int(3, 0, 0), -1, 0);                    // clears, and completes the streak as the move finishes
         game.moveLimit = 3;
         Host.Move(game, new Vector3Int(4, 4, 0), -1, 0);                    // no clear, and the run is lost
         Host.Click(Hud.hintButton);
@@ -266,6 +270,7 @@ public class HudTests
         Assert.Equal(new[] { ("Red", 3) }, l.matchesByType.Select(p => (p.key, p.value)));
         Assert.Equal((1L, 0L), (l.bestClearingStreak, l.currentClearingStreak));
         Assert.Equal((1L, 0L, 1L, 1L), (l.losses, l.wins, l.currentLossStreak, l.runsStarted));
+        Assert.Equal((1L, 1L), (l.challengesCompleted, s.modeEntries.Single().stats.challengesCompleted));
 
         Host.Click(Hud.mainMenuButton);
         Host.Frame();

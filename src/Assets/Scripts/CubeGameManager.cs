@@ -2068,6 +2068,7 @@ public class CubeGameManager : MonoBehaviour
             {
                 AddCoreCharges(1);
                 AddScore(scoreBonusPerChallenge);
+                OnChallengeCompleted?.Invoke();
             }
 
             if (justCompleted || beforeComplete != challenge.IsComplete || beforeText != afterText)

@@ -85,11 +85,7 @@ public class PlayerStatsDisplay : MonoBehaviour
         if (chargesGainedText) chargesGainedText.text = $"Core Charges Gained: {s.coreChargesGained}";
         if (chargesSpentText) chargesSpentText.text = $"Core Charges Spent: {s.coreChargesSpent}";
         if (challengesText) challengesText.text = $"Challenges Completed: {s.challengesCompleted}";
-        if (bestStreakText)
-        {
-            long bestStreak = s.bestClearingStreak;
-            bestStreakText.text = $"Longest Match Streak: {bestStreak}";
-        }
+        if (bestStreakText) bestStreakText.text = $"Longest Match Streak: {s.bestClearingStreak}";
 
         if (s.gemsByType != null)
         {

@@ -366,7 +366,7 @@ public class CubeRotator : MonoBehaviour
 
     float GetCubeHalfExtent()
     {
-        // cubePivot is at cube center, children are at localPos = (x,y,z) * cellSpacing
+        // cubeRoot is at cube center, children are at localPos = (x,y,z) * cellSpacing
         // So total cube spans (size-1) * cellSpacing on each axis, plus cell padding on both sides
         float span = (game.size - 1) * game.cellSpacing;
         float cellPad = 1f; // fallback

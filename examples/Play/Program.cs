@@ -22,6 +22,11 @@ public static class Program
         int presetIndex = -1;
         if (entry == "preset")
         {
+            if (args.Length < 2)
+            {
+                Console.Error.WriteLine("Usage: preset N [cap seconds]");
+                return 2;
+            }
             presetIndex = int.Parse(args[1], CultureInfo.InvariantCulture);
             next = 2;
         }
@@ -83,7 +88,7 @@ public static class Program
             if (f.GetValue(GemCoreScenes.Game.hud) is TMP_Text text && !string.IsNullOrEmpty(text.text))
                 Console.WriteLine($"  {f.Name}: {text.text.Replace("\n", " | ")}");
         }
-        Console.WriteLine($"Result: {result ?? "cap reached"} after {Time.time - 4f:F1} s, {game.Moves} moves, score {game.Score}");
+        Console.WriteLine($"Result: {result ?? (EngineHost.QuitRequested ? "quit" : "cap reached")} after {Time.time - 4f:F1} s, {game.Moves} moves, score {game.Score}");
         return 0;
     }
 }

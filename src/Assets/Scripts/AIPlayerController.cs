@@ -216,8 +216,8 @@ public class AIPlayerController : MonoBehaviour
             {
                 _idleTicks++;
 
+                // Stuck for long: shuffle even when the bot's own shuffles are off
                 if (_idleTicks >= idleShuffleThreshold
-                    && allowShuffles
                     && game.enableShuffles
                     && game.CoreCharges > 0)
                 {

@@ -226,7 +226,6 @@ public class CubeGameManager : MonoBehaviour
                 Debug.Log("LOSE: Time expired.");
                 _timerRunning = false;
                 _hasEnded = true;
-                IsBusy = false;
                 OnLose?.Invoke();
             }
         }

@@ -93,6 +93,7 @@ public class GameHUDController : MonoBehaviour
     public TMP_Text shuffleNoticeText;
 
     private CanvasGroup _shuffleNoticeGroup;
+    private Coroutine _shuffleNoticeRoutine;
 
     [Tooltip("Scene name for your main menu (must be in Build Settings).")]
     public string mainMenuSceneName = "MainMenu";
@@ -505,7 +506,11 @@ public class GameHUDController : MonoBehaviour
 
         if (shuffleNoticePanel != null)
         {
-            StartCoroutine(ShowShuffleNotice());
+            if (_shuffleNoticeRoutine != null)
+            {
+                StopCoroutine(_shuffleNoticeRoutine);
+            }
+            _shuffleNoticeRoutine = StartCoroutine(ShowShuffleNotice());
         }
     }
 
@@ -1099,7 +1104,7 @@ public class GameHUDController : MonoBehaviour
             return;
         }
 
-        if (Input.GetMouseButtonDown(0))
+        if (Input.GetMouseButtonDown(0) && (EventSystem.current == null || !EventSystem.current.IsPointerOverGameObject(-1)))
         {
             TryChiselFromScreenPoint(Input.mousePosition);
         }

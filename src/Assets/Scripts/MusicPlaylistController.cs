@@ -78,6 +78,10 @@ public class MusicPlaylistController : MonoBehaviour
         if (!musicSource.isPlaying)
             PlayNextEnabled();
 
+        // A preview on its own source is over: back to the playlist's track
+        if (previewSource != null && !previewSource.isPlaying)
+            _uiTrackIndex = _currentIndex;
+
         UpdateNowPlayingUI();
     }
 
@@ -216,15 +220,16 @@ public class MusicPlaylistController : MonoBehaviour
             artistText.text = artist ?? string.Empty;
         }
 
-        // Times & progress
+        // Times & progress (of the preview while it plays)
+        AudioSource shown = previewSource != null && previewSource.isPlaying ? previewSource : musicSource;
         float current = 0f;
         float length = 0f;
-        bool isPlaying = musicSource != null && musicSource.clip != null && musicSource.isPlaying;
+        bool isPlaying = shown != null && shown.clip != null && shown.isPlaying;
 
-        if (musicSource != null && musicSource.clip != null)
+        if (shown != null && shown.clip != null)
         {
-            current = isPlaying ? musicSource.time : 0f;
-            length = musicSource.clip.length;
+            current = isPlaying ? shown.time : 0f;
+            length = shown.clip.length;
         }
 
         if (currentTimeText != null)

@@ -113,6 +113,9 @@ public class CubeRotator : MonoBehaviour
 
     IEnumerator StepRotateRoutine(Vector3 axis, float degrees)
     {
+        if (_autoRotating) yield break;
+        _autoRotating = true;
+
         var start = cubeRoot.rotation;
         var target = Quaternion.AngleAxis(degrees, axis) * start;
 
@@ -129,6 +132,8 @@ public class CubeRotator : MonoBehaviour
         // Tell the game manager only after the step completes (no mid-animation wrong colors)
         if (game != null)
             game.NotifyRotationSnappedOrChanged();
+
+        _autoRotating = false;
     }
 
 
